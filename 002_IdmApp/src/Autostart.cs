@@ -24,12 +24,12 @@ namespace IdmApp
         // code: when the inner task-creation command fails, its exception is not terminating, so
         // the wrapper still shuts down cleanly and would return 0 - making a FAIL look like a
         // success.
-        private static bool RunPsFile(string scriptBody, bool elevated)
+        internal static bool RunPsFile(string scriptBody, bool elevated, string outName = "idm-autostart-last.log", string okPattern = "IDM_AUTOSTART_(OK|REMOVED)")
         {
             try
             {
                 var tempDir = AppPaths.TempDir;
-                var outFile = Path.Combine(tempDir, "idm-autostart-last.log");
+                var outFile = Path.Combine(tempDir, outName);
                 var ps1 = Path.Combine(tempDir, "idm-autostart-" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + ".ps1");
                 File.WriteAllText(ps1, scriptBody, new UTF8Encoding(false));
                 try { File.Delete(outFile); } catch { }
@@ -75,7 +75,7 @@ namespace IdmApp
                     File.Delete(ps1);
                 }
                 catch { }
-                return System.Text.RegularExpressions.Regex.IsMatch(text, "IDM_AUTOSTART_(OK|REMOVED)");
+                return System.Text.RegularExpressions.Regex.IsMatch(text, okPattern);
             }
             catch { return false; }
         }
