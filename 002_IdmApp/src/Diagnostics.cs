@@ -198,7 +198,7 @@ namespace IdmApp
                 if (shouldBlock)
                 {
                     var probe = RunPs(
-                        "$r='FAIL'; foreach($ip in '1.1.1.1','8.8.8.8'){ try { $t=New-Object Net.Sockets.TcpClient; if($t.ConnectAsync($ip,443).Wait(5000)){$r=$ip; $t.Close(); break} } catch {} }; Write-Output $r", 40000);
+                        "$r='FAIL'; foreach($ip in @(" + string.Join(",", System.Linq.Enumerable.Select(settings.ProbeHosts ?? new List<string>(), h => "'" + h.Replace("'", "''") + "'")) + ")){ try { $t=New-Object Net.Sockets.TcpClient; if($t.ConnectAsync($ip,443).Wait(5000)){$r=$ip; $t.Close(); break} } catch {} }; Write-Output $r", 40000);
                     bool connected = !probe.Contains("FAIL");
                     detail["probe"] = probe.Length > 0 ? probe : "FAIL";
                     if (connected)

@@ -240,7 +240,7 @@ namespace IdmApp
             {
                 var r = Proc.Shell("netsh advfirewall show allprofiles", 15000);
                 if (r.Failed) return false;
-                var m = Regex.Matches(r.StdOut, @"OutboundFirewallRule\s+(\w+)", RegexOptions.IgnoreCase);
+                var m = Regex.Matches(r.StdOut, @"Firewall Policy\s+\w+,(\w+)", RegexOptions.IgnoreCase);
                 if (m.Count > 0) return m.Cast<Match>().All(x => Regex.IsMatch(x.Groups[1].Value, "block", RegexOptions.IgnoreCase));
                 return false;
             }
