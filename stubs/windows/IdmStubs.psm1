@@ -5,7 +5,7 @@
 # kernel does not report counts as 1 Gbps unless link-speeds.json in that folder names its speed.
 
 function LoadState([string]$Kind) {
-    python3 (Join-Path $PSScriptRoot '_winstate.py') load $Kind | ConvertFrom-Json -AsHashtable -NoEnumerate
+    python3 (Join-Path $PSScriptRoot '_winstate.py') load $Kind | ConvertFrom-Json -AsHashtable
 }
 
 function SaveState([string]$Kind, $Data) {
