@@ -155,8 +155,8 @@ namespace IdmApp
 "    $ours = Get-NetFirewallRule -Direction Outbound -ErrorAction SilentlyContinue |\n" +
 "      Where-Object { $_.DisplayName -like 'IDM_*' -or $_.Group -like '*Fabrikam IDM*' -or $_.Group -like '*FABRIKAM IDM*' }\n" +
 "    if ($ours) { $ours | Remove-NetFirewallRule -ErrorAction SilentlyContinue | Out-Null }\n" +
-"    Add-Content -LiteralPath $Log -Value ('DelIdmRules removed '\n" +
-"      + @($ours | Where-Object { $_ } ).Count + ' rule(s)')\n" +
+"    Add-Content -LiteralPath $Log -Value ('DelIdmRules removed ' +\n" +
+"      @($ours | Where-Object { $_ } ).Count + ' rule(s)')\n" +
 "  } catch { Add-Content -LiteralPath $Log -Value ('DelIdmRules error: ' + $_.Exception.Message) }\n" +
 "}\r\n";
             string fps =

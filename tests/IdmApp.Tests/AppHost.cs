@@ -23,6 +23,7 @@ namespace IdmApp.Tests
         public string StorePath => Path.Combine(DataDir, "store.json");
         public string StateDir => Path.Combine(Dir, "state");
         public string Output => _output.ToString();
+        public string BaseUrl => _base;
 
         readonly HttpClient _http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         readonly List<JObject> _messages = new List<JObject>();
@@ -48,11 +49,12 @@ namespace IdmApp.Tests
         // A process of this machine with the app's environment: Mono for .exe files.
         public ProcessStartInfo Command(string file, params string[] args)
         {
-            var psi = new ProcessStartInfo(file.EndsWith(".exe") ? "mono" : file)
+            bool managed = file.EndsWith(".exe") && File.Exists(file);
+            var psi = new ProcessStartInfo(managed ? "mono" : file)
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true
             };
-            if (file.EndsWith(".exe")) psi.ArgumentList.Add(file);
+            if (managed) psi.ArgumentList.Add(file);
             foreach (var a in args) psi.ArgumentList.Add(a);
             psi.Environment["TMPDIR"] = Path.Combine(Dir, "tmp");
             psi.Environment["XDG_DATA_HOME"] = Path.Combine(Dir, "data");
@@ -72,6 +74,22 @@ namespace IdmApp.Tests
         }
 
         public static string Exe => Path.Combine(Repo, "out", "IdmApp.exe");
+        public string AppExe { get; private set; } = Exe;
+
+        // Runs the app from a copy of out/ without native/ (no WFP helper: the netsh fallback).
+        public AppHost WithoutWfpHelper()
+        {
+            string copy = Path.Combine(Dir, "app");
+            foreach (var f in Directory.GetFiles(Path.Combine(Repo, "out"), "*", SearchOption.AllDirectories))
+            {
+                string rel = Path.GetRelativePath(Path.Combine(Repo, "out"), f);
+                if (rel.StartsWith("native")) continue;
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(copy, rel)));
+                File.Copy(f, Path.Combine(copy, rel));
+            }
+            AppExe = Path.Combine(copy, "IdmApp.exe");
+            return this;
+        }
 
         public AppHost Start()
         {
@@ -79,7 +97,7 @@ namespace IdmApp.Tests
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            var psi = Command(Exe);
+            var psi = Command(AppExe);
             psi.Environment["IDM_WEBVIEW_PORT"] = port.ToString();
             var ready = new ManualResetEventSlim();
             _proc = new Process { StartInfo = psi };
@@ -153,12 +171,31 @@ namespace IdmApp.Tests
 
         public void Seed(JObject store) => File.WriteAllText(StorePath, store.ToString());
 
+        // Writes one of the stand-ins' state files (see stubs/windows/_winstate.py).
+        public void StandInState(string kind, object value)
+        {
+            Directory.CreateDirectory(StateDir);
+            File.WriteAllText(Path.Combine(StateDir, kind + ".json"), JToken.FromObject(value).ToString());
+        }
+
+        public JToken StandInState(string kind) => JToken.Parse(File.ReadAllText(Path.Combine(StateDir, kind + ".json")));
+
         public JObject StoreFile() => JObject.Parse(File.ReadAllText(StorePath));
 
         public void Stop()
         {
             try { if (_proc != null && !_proc.HasExited) { _proc.Kill(true); _proc.WaitForExit(10000); } } catch { }
             _proc = null;
+            // What the app started and left behind (the meter's PowerShell loop, a live WFP session).
+            foreach (var d in Directory.GetDirectories("/proc").Where(d => int.TryParse(Path.GetFileName(d), out _)))
+            {
+                try
+                {
+                    if (File.ReadAllText(Path.Combine(d, "environ")).Contains("IDM_STUB_STATE=" + StateDir + "\0"))
+                        Process.GetProcessById(int.Parse(Path.GetFileName(d))).Kill(true);
+                }
+                catch { }
+            }
         }
 
         public void Dispose() => Stop();

@@ -1,0 +1,126 @@
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace IdmApp.Tests
+{
+    // The jobs that run through Windows' tools (here their stand-ins): the netsh fallback and
+    // Release now, diagnostics and their fixes, autostart, the adapter meter and the system lists.
+    public class WindowsToolsTests
+    {
+        static JObject Profile(JToken fw, string name) => (JObject)fw["profiles"][name];
+
+        [Fact]
+        public void DataSaverFallsBackToNetshAndReleaseRestoresAllowAll()
+        {
+            using var app = new AppHost().WithoutWfpHelper();
+            app.Seed(BridgeTests.SeededStore());
+            app.Start();
+            app.Call("addExemptApp", new { name = "keep", path = "C:\\Apps\\keep.exe" });
+            app.Call("setSettings", new { saverEnabled = true });
+            var s = app.Snapshot();
+            Assert.Equal("netsh", (string)s["enforcement"]["engine"]);
+            Assert.False((bool)s["enforcement"]["wfpReady"]);
+            Assert.True((bool)s["firewallLastOK"]);
+            var fw = app.StandInState("firewall");
+            Assert.All(new[] { "Domain", "Private", "Public" }, p => Assert.Equal("BlockOutbound", (string)Profile(fw, p)["outbound"]));
+            var rules = fw["rules"].Select(r => (string)r["name"]).ToList();
+            Assert.Contains("IDM_AllowApp", rules);
+            Assert.Contains("IDM_DNS", rules);
+            Assert.Equal("C:\\Apps\\keep.exe", (string)fw["rules"].Single(r => (string)r["name"] == "IDM_Ex0")["program"]);
+            Assert.Equal("Windows Firewall (netsh)", (string)app.Call("diagnose")["detail"]["enforcement"]);
+
+            app.Call("releaseNow");
+            fw = app.StandInState("firewall");
+            Assert.Equal("AllowOutbound", (string)Profile(fw, "Public")["outbound"]);
+            Assert.DoesNotContain(fw["rules"], r => ((string)r["name"]).StartsWith("IDM_"));
+        }
+
+        [Fact]
+        public void DiagnoseFindsEachProblemAndFixClearsIt()
+        {
+            var app = new AppHost();
+            app.Seed(BridgeTests.SeededStore());
+            app.StandInState("firewall", new { profiles = new { Domain = new { state = "OFF", inbound = "BlockInbound", outbound = "AllowOutbound" },
+                Private = new { state = "ON", inbound = "BlockInbound", outbound = "AllowOutbound" }, Public = new { state = "OFF", inbound = "BlockInbound", outbound = "AllowOutbound" } }, rules = new object[0] });
+            app.StandInState("policy", new JObject { ["HKLM\\SOFTWARE\\Policies\\Microsoft\\WindowsFirewall\\PublicProfile"] = JObject.FromObject(new { EnableFirewall = new { type = "REG_DWORD", value = 0 } }) });
+            app.StandInState("services", new { bfe = new { status = "Stopped", startType = "Manual" }, mpssvc = new { status = "Running", startType = "Automatic" } });
+            app.StandInState("drivers", new { pneteth = new { state = "Running", start = "system" } });
+            using var _ = app.Start();
+
+            var d = app.Call("diagnose");
+            Assert.False((bool)d["ok"]);
+            Assert.Equal(new[] { "fwstate", "pnetdriver", "poloff", "services" }, d["issues"].Select(i => (string)i["id"]).Where(i => i != "tamper").OrderBy(i => i));
+            Assert.StartsWith("Firewall is OFF on 2 network profile(s)", (string)d["issues"].Single(i => (string)i["id"] == "fwstate")["title"]);
+            Assert.Equal("skipped (blocking off)", (string)d["detail"]["probe"]);
+
+            foreach (var id in new[] { "poloff", "services", "pnetdriver" })
+            {
+                var fix = app.Call("fixIssue", id);
+                Assert.True((bool)fix["fixed"], id + ": " + fix);
+                Assert.DoesNotContain(fix["after"]["issues"], i => (string)i["id"] == id);
+            }
+            Assert.DoesNotContain(app.Call("diagnose")["issues"], i => (string)i["id"] == "fwstate");   // poloff's fix turned the firewall on
+            Assert.Equal("Running", (string)app.StandInState("services")["bfe"]["status"]);
+            Assert.Empty((JObject)app.StandInState("drivers"));
+            Assert.Equal("No automatic fix for this issue", (string)app.Call("fixIssue", "tamper")["note"]);
+        }
+
+        [Fact]
+        public void DiagnoseProbesTheConfiguredHostsWhileBlocking()
+        {
+            using var app = new AppHost().WithoutWfpHelper();
+            app.Seed(BridgeTests.SeededStore());
+            app.Start();
+            app.Call("setSettings", new { saverEnabled = true, probeHosts = new[] { "127.0.0.1" } });
+            var d = app.Call("diagnose");
+            Assert.Equal("FAIL", (string)d["detail"]["probe"]);        // nothing answers on 127.0.0.1:443
+            Assert.DoesNotContain(d["issues"], i => (string)i["id"] == "leak");
+        }
+
+        [Fact]
+        public void AutostartCreatesAndRemovesTheTask()
+        {
+            var app = BridgeTests.Seeded();
+            Assert.True((bool)app.Call("setAutostart", true));
+            Assert.NotNull(app.StandInState("tasks")["IXROVIA-IDM"]);
+            Assert.Equal(0, app.Run("schtasks.exe", "/Query", "/TN", "IXROVIA-IDM").Code);
+            app.Stop();
+            var store = app.StoreFile();
+            store["Settings"]["Autostart"] = false;
+            app.Seed(store);
+            using var again = new AppHost(app.Dir).Start();
+            Assert.True((bool)again.WaitUpdate(s => (bool)s["settings"]["autostart"])["settings"]["autostart"]);   // read back from the task
+            Assert.True((bool)again.Call("setAutostart", false));
+            Assert.Null(again.StandInState("tasks")["IXROVIA-IDM"]);
+        }
+
+        [Fact]
+        public void FallbackMeterCountsTheChosenAdapter()
+        {
+            using var app = BridgeTests.Seeded();
+            Assert.Equal("fallback", (string)app.Snapshot()["mode"]);
+            app.Call("setSettings", new { adapters = new[] { "lo" } });
+            using var http = new HttpClient();
+            var grown = app.WaitUpdate(s =>
+            {
+                http.GetStringAsync(app.BaseUrl + "__webview/webview.js").Wait();
+                return (long)s["cycle"]["totalIn"] > 300000 && (long)s["session"]["in"] > 0;
+            }, 40000);
+            Assert.NotNull(grown);
+        }
+
+        [Fact]
+        public void ListsAdaptersAndWindowedProcesses()
+        {
+            using var app = BridgeTests.Seeded();
+            var adapters = app.Call("listAdapters").Select(a => (string)a["Name"]).OrderBy(n => n);
+            Assert.Equal(Directory.GetDirectories("/sys/class/net").Select(Path.GetFileName).OrderBy(n => n), adapters);
+            var procs = app.Call("listProcesses");
+            Assert.Contains(procs, p => (string)p["name"] == "mono");        // the app's own window
+            Assert.False((bool)app.Call("openExternal", "file:///etc/passwd"));   // only http, https and mailto leave the app
+        }
+    }
+}
