@@ -165,6 +165,20 @@ namespace IdmApp.Tests
         }
 
         [Fact]
+        public void GetLegalReadsTheEmbeddedDocumentsOnly()
+        {
+            using var app = Seeded();
+            var eula = app.Call("getLegal", "eula");
+            Assert.True((bool)eula["ok"]);
+            Assert.Equal("End User License Agreement (EULA)", (string)eula["title"]);
+            Assert.StartsWith("IXROVIA Internet Data Manager - End User License Agreement", (string)eula["text"]);
+            Assert.Contains("Newtonsoft.Json", (string)app.Call("getLegal", "notices")["text"]);
+            var unknown = app.Call("getLegal", "../store.json");
+            Assert.False((bool)unknown["ok"]);
+            Assert.Equal("Unknown document.", (string)unknown["error"]);
+        }
+
+        [Fact]
         public void UnknownMethodIsAnError()
         {
             using var app = Seeded();
