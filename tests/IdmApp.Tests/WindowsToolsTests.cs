@@ -101,7 +101,7 @@ namespace IdmApp.Tests
         public void FallbackMeterCountsTheChosenAdapter()
         {
             using var app = BridgeTests.Seeded();
-            Assert.Equal("fallback", (string)app.Snapshot()["mode"]);
+            Assert.NotNull(app.WaitUpdate(s => (string)s["mode"] == "fallback"));   // EtwMeter.exe finds no ETW here
             app.Call("setSettings", new { adapters = new[] { "lo" } });
             using var http = new HttpClient();
             var grown = app.WaitUpdate(s =>
