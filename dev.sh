@@ -18,6 +18,9 @@ case "${1:-build}" in
   test) build; xvfb-run -a -s "-screen 0 1280x900x24" dotnet test tests/IdmApp.Tests -c Release -v q --logger "console;verbosity=normal" ;;
   start)
     shift; build
+    # Diagnostics' connectivity probe goes to this machine here, never to the hosts it uses on Windows.
+    data="${XDG_DATA_HOME:-$HOME/.local/share}/IXROVIA-IDM"
+    [ -f "$data/store.json" ] || { mkdir -p "$data"; echo '{"Settings": {"ProbeHosts": ["127.0.0.1"]}}' > "$data/store.json"; }
     if [ -n "${DISPLAY:-}" ]; then exec mono out/IdmApp.exe "$@"; else exec xvfb-run -a -s "-screen 0 1280x900x24" mono out/IdmApp.exe "$@"; fi ;;
   *) echo "usage: ./dev.sh build | test | start [args]" >&2; exit 2 ;;
 esac

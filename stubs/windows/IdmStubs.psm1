@@ -76,11 +76,7 @@ function Remove-NetFirewallRule {
     [CmdletBinding(SupportsShouldProcess)] param([Parameter(ValueFromPipeline)][object[]]$InputObject, [string[]]$DisplayName)
     begin { $names = @($DisplayName | Where-Object { $_ }) }
     process { foreach ($o in $InputObject) { if ($o) { $names += $o.DisplayName } } }
-    end {
-        $fw = LoadState firewall
-        $fw.rules = @($fw.rules | Where-Object { $names -notcontains $_.name })
-        SaveState firewall $fw
-    }
+    end { if ($names) { python3 (Join-Path $PSScriptRoot '_winstate.py') remove-rules @names } }
 }
 
 function New-ScheduledTaskAction { param([string]$Execute, [string]$Argument, [string]$WorkingDirectory)

@@ -1,7 +1,7 @@
 # STAND-IN state shared by the Windows tool stand-ins in this folder (netsh, reg, schtasks.exe,
 # sc.exe) and the PowerShell stand-in cmdlets (IdmStubs.psm1): one JSON file per kind in the folder
 # $IDM_STUB_STATE (default $TMPDIR/idm-stub-state), so what one tool changes the others see.
-import json, os
+import contextlib, fcntl, json, os
 
 DEFAULTS = {
     "firewall": {"profiles": {p: {"state": "ON", "inbound": "BlockInbound", "outbound": "AllowOutbound"}
@@ -36,6 +36,22 @@ def save(kind, data):
     os.replace(path + ".tmp", path)
 
 
+@contextlib.contextmanager
+def lock(kind):
+    with open(os.path.join(folder(), kind + ".lock"), "w") as f:
+        fcntl.flock(f, fcntl.LOCK_EX)
+        yield
+
+
+@contextlib.contextmanager
+def locked(kind):
+    """Loads KIND under the lock, held until the block ends, then saves it: one change at a time."""
+    with lock(kind):
+        data = load(kind)
+        yield data
+        save(kind, data)
+
+
 def options(args):
     """key=value words (netsh's form); a value may be quoted."""
     out = {}
@@ -47,9 +63,15 @@ def options(args):
 
 
 if __name__ == "__main__":
-    # Used by IdmStubs.psm1: "load KIND" prints the JSON; "save KIND" stores the JSON read from stdin.
+    # Used by IdmStubs.psm1: "load KIND" prints the JSON; "save KIND" stores the JSON read from stdin;
+    # "remove-rules NAME..." drops firewall rules under the lock.
     import sys
     if sys.argv[1] == "load":
         print(json.dumps(load(sys.argv[2])))
+    elif sys.argv[1] == "remove-rules":
+        with locked("firewall") as fw:
+            fw["rules"] = [r for r in fw["rules"] if r["name"] not in sys.argv[2:]]
     else:
-        save(sys.argv[2], json.load(sys.stdin))
+        data = json.load(sys.stdin)
+        with lock(sys.argv[2]):
+            save(sys.argv[2], data)

@@ -31,6 +31,7 @@ namespace IdmApp.Tests
         Process _proc;
         string _base;
         long _nextId;
+        DateTime _started;
 
         public AppHost(string dir = null)
         {
@@ -93,6 +94,7 @@ namespace IdmApp.Tests
 
         public AppHost Start()
         {
+            if (!File.Exists(StorePath)) Seed(JObject.FromObject(new { Settings = new { ProbeHosts = new[] { "127.0.0.1" } } }));   // never probe outside
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -107,6 +109,7 @@ namespace IdmApp.Tests
             _proc.BeginOutputReadLine();
             _proc.BeginErrorReadLine();
             if (!ready.Wait(90000)) throw new TimeoutException("the app printed no dashboard address:\n" + Output);
+            _started = DateTime.UtcNow;
             _base = "http://127.0.0.1:" + port + "/";
             var connected = new ManualResetEventSlim();
             new Thread(() => ReadEvents(connected)) { IsBackground = true }.Start();
@@ -158,6 +161,13 @@ namespace IdmApp.Tests
         }
 
         public JObject Snapshot() => (JObject)Call("getSnapshot");
+
+        // The app re-applies its firewall state once, 6 s after its dashboard is up; waits until that has run.
+        public void AfterStartupReapply()
+        {
+            var left = _started.AddSeconds(12) - DateTime.UtcNow;
+            if (left > TimeSpan.Zero) Thread.Sleep(left);
+        }
 
         // The first "update" the app posts, after now, whose snapshot passes the test.
         public JObject WaitUpdate(Func<JObject, bool> test, int ms = 30000)

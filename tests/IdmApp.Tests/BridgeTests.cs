@@ -12,7 +12,7 @@ namespace IdmApp.Tests
     {
         public static JObject SeededStore() => JObject.FromObject(new
         {
-            Settings = new { CycleAnchor = AppHost.Iso(-5), CycleDays = 30, QuotaBytes = 1000000, Adapters = new[] { "idm-test-none" } },
+            Settings = new { CycleAnchor = AppHost.Iso(-5), CycleDays = 30, QuotaBytes = 1000000, Adapters = new[] { "idm-test-none" }, ProbeHosts = new[] { "127.0.0.1" } },
             Usage = new
             {
                 Cycle = new { Start = AppHost.Iso(-5), TotalIn = 300000, TotalOut = 100000 },

@@ -112,6 +112,7 @@ namespace IdmApp.Tests
             Assert.DoesNotContain(filters, l => l.EndsWith("keep.exe"));
             Assert.Contains(filters, l => l.EndsWith("appid=" + own));
 
+            app.AfterStartupReapply();
             app.Call("releaseNow");
             Assert.Empty(Filters(app));
         }

@@ -32,6 +32,7 @@ namespace IdmApp.Tests
             Assert.Equal("C:\\Apps\\keep.exe", (string)fw["rules"].Single(r => (string)r["name"] == "IDM_Ex0")["program"]);
             Assert.Equal("Windows Firewall (netsh)", (string)app.Call("diagnose")["detail"]["enforcement"]);
 
+            app.AfterStartupReapply();
             app.Call("releaseNow");
             fw = app.StandInState("firewall");
             Assert.Equal("AllowOutbound", (string)Profile(fw, "Public")["outbound"]);
@@ -72,12 +73,21 @@ namespace IdmApp.Tests
         public void DiagnoseProbesTheConfiguredHostsWhileBlocking()
         {
             using var app = new AppHost().WithoutWfpHelper();
-            app.Seed(BridgeTests.SeededStore());
+            app.Seed(BridgeTests.SeededStore());                    // probeHosts: 127.0.0.1
             app.Start();
-            app.Call("setSettings", new { saverEnabled = true, probeHosts = new[] { "127.0.0.1" } });
-            var d = app.Call("diagnose");
-            Assert.Equal("FAIL", (string)d["detail"]["probe"]);        // nothing answers on 127.0.0.1:443
-            Assert.DoesNotContain(d["issues"], i => (string)i["id"] == "leak");
+            app.Call("setSettings", new { saverEnabled = true });
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 443);
+            listener.Start();                                       // the netsh stand-in blocks nothing: the probe gets through
+            try
+            {
+                var d = app.Call("diagnose");
+                Assert.Equal("127.0.0.1", (string)d["detail"]["probe"]);
+                Assert.Contains(d["issues"], i => (string)i["id"] == "leak");
+            }
+            finally { listener.Stop(); }
+            var after = app.Call("diagnose");
+            Assert.Equal("FAIL", (string)after["detail"]["probe"]);
+            Assert.DoesNotContain(after["issues"], i => (string)i["id"] == "leak");
         }
 
         [Fact]
