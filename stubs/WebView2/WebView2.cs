@@ -29,12 +29,10 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        public string UserDataFolder { get; private set; }
-
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
         {
             if (userDataFolder != null) Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder });
+            return Task.FromResult(new CoreWebView2Environment());
         }
     }
 
@@ -82,12 +80,10 @@ namespace Microsoft.Web.WebView2.Core
         readonly Dictionary<string, string> _hosts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
-        public string Source { get; private set; } = "about:blank";
         public string ServerAddress { get; private set; }   // http://127.0.0.1:<port>/
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event Action<string> MessageToPage;
-        public static CoreWebView2 Current { get; private set; }
 
         internal CoreWebView2(SynchronizationContext ui)
         {
@@ -104,7 +100,6 @@ namespace Microsoft.Web.WebView2.Core
             _http.Prefixes.Add(ServerAddress);
             _http.Start();
             new Thread(Serve) { IsBackground = true, Name = "webview2-stand-in" }.Start();
-            Current = this;
         }
 
         public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind)
@@ -117,7 +112,6 @@ namespace Microsoft.Web.WebView2.Core
             var args = new CoreWebView2NavigationStartingEventArgs(uri);
             NavigationStarting?.Invoke(this, args);
             if (args.Cancel) return;
-            Source = uri;
             Uri u;
             string local = Uri.TryCreate(uri, UriKind.Absolute, out u) && _hosts.ContainsKey(u.Host) ? ServerAddress + u.PathAndQuery.TrimStart('/') : uri;
             Console.WriteLine("IDM dashboard: " + local);
