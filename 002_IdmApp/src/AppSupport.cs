@@ -311,7 +311,7 @@ namespace IdmApp
                 p.Exited += delegate(object s, EventArgs e)
                 {
                     if (_stopping) return;
-                    lock (_lock) { _fallback = null; }
+                    lock (_lock) { if (_fallback != p) return; _fallback = null; }
                     new Timer(delegate { if (!_stopping && _mode == "fallback") StartFallback(); }, null, 5000, Timeout.Infinite);
                 };
                 p.Start();
