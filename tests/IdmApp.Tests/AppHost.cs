@@ -197,15 +197,26 @@ namespace IdmApp.Tests
             try { if (_proc != null && !_proc.HasExited) { _proc.Kill(true); _proc.WaitForExit(10000); } } catch { }
             _proc = null;
             // What the app started and left behind (the meter's PowerShell loop, a live WFP session).
+            foreach (var pid in Started().Keys)
+            {
+                try { Process.GetProcessById(pid).Kill(true); } catch { }
+            }
+        }
+
+        // The processes the app (or this host) started with its stand-in state, and their command lines.
+        public Dictionary<int, string> Started()
+        {
+            var found = new Dictionary<int, string>();
             foreach (var d in Directory.GetDirectories("/proc").Where(d => int.TryParse(Path.GetFileName(d), out _)))
             {
                 try
                 {
                     if (File.ReadAllText(Path.Combine(d, "environ")).Contains("IDM_STUB_STATE=" + StateDir + "\0"))
-                        Process.GetProcessById(int.Parse(Path.GetFileName(d))).Kill(true);
+                        found[int.Parse(Path.GetFileName(d))] = File.ReadAllText(Path.Combine(d, "cmdline")).Replace('\0', ' ');
                 }
                 catch { }
             }
+            return found;
         }
 
         public void Dispose() => Stop();

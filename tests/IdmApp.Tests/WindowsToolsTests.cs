@@ -1,6 +1,10 @@
+using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -110,16 +114,38 @@ namespace IdmApp.Tests
         [Fact]
         public void FallbackMeterCountsTheChosenAdapter()
         {
-            using var app = BridgeTests.Seeded();
+            var store = BridgeTests.SeededStore();
+            store["Settings"]["Adapters"] = new JArray();           // first the machine's adapters that are up
+            using var app = new AppHost();
+            app.Seed(store);
+            app.Start();
             Assert.NotNull(app.WaitUpdate(s => (string)s["mode"] == "fallback"));   // EtwMeter.exe finds no ETW here
+            long chosen = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             app.Call("setSettings", new { adapters = new[] { "lo" } });
-            using var http = new HttpClient();
-            var grown = app.WaitUpdate(s =>
+            var sampled = app.WaitUpdate(s => s["history"].Any(h => (long)h["t"] > chosen + 3000), 40000);   // the new loop is counting
+            Assert.NotNull(sampled);
+
+            const int bytes = 20000000;
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var client = new TcpClient())
             {
-                http.GetStringAsync(app.BaseUrl + "__webview/webview.js").Wait();
-                return (long)s["cycle"]["totalIn"] > 300000 && (long)s["session"]["in"] > 0;
-            }, 40000);
-            Assert.NotNull(grown);
+                client.Connect((IPEndPoint)listener.LocalEndpoint);
+                using (var server = listener.AcceptTcpClient())
+                {
+                    var send = Task.Run(() => { server.GetStream().Write(new byte[bytes]); server.Client.Shutdown(SocketShutdown.Send); });
+                    client.GetStream().CopyTo(Stream.Null);
+                    send.Wait();
+                }
+            }
+            listener.Stop();
+            long before = (long)sampled["session"]["in"];
+            Assert.NotNull(app.WaitUpdate(s => (long)s["session"]["in"] >= before + bytes, 30000));
+            Thread.Sleep(6000);                                      // three more samples: a stale loop would add its jumps
+            long counted = (long)app.Snapshot()["session"]["in"] - before;
+            Assert.InRange(counted, bytes, 2 * bytes);
+            // The meter's loop is the app's one -EncodedCommand PowerShell (run.ps1 "encoded" in the stand-in): the old set's has ended.
+            Assert.Single(app.Started().Values, c => c.Contains("run.ps1 encoded"));
         }
 
         [Fact]
