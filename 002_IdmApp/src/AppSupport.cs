@@ -79,6 +79,7 @@ namespace IdmApp
         private string _etwOut;
         private long _etwOffset;
         private Timer _pumpTimer;
+        private Timer _etwWaitTimer, _etwRestartTimer, _fallbackRestartTimer;   // one-shot timers, held so the GC cannot drop them before they fire
         private Process _fallback;
         private System.Threading.Timer _fallbackPoll;
         private readonly StringBuilder _fbuf = new StringBuilder();
@@ -112,7 +113,7 @@ namespace IdmApp
                 // затем включаем PowerShell-фоллбэк, чтобы цифры были хотя бы по всей системе.
                 if (!Elevated)
                 {
-                    new Timer(delegate
+                    _etwWaitTimer = new Timer(delegate
                     {
                         if (_mode == "starting" && (_etw == null || _etw.HasExited)) StartFallback();
                     }, null, 3000, Timeout.Infinite);
@@ -179,7 +180,7 @@ namespace IdmApp
                     if (_mode == "etw")
                     {
                         _etw = null;
-                        new Timer(delegate { if (!_stopping) StartEtw(); }, null, 5000, Timeout.Infinite);
+                        _etwRestartTimer = new Timer(delegate { if (!_stopping) StartEtw(); }, null, 5000, Timeout.Infinite);
                     }
                     else
                     {
@@ -268,6 +269,7 @@ namespace IdmApp
             StartFallback();
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]   // the check of _fallback and its start are one step
         private void StartFallback()
         {
             if (_stopping) return;
@@ -312,7 +314,7 @@ namespace IdmApp
                 {
                     if (_stopping) return;
                     lock (_lock) { if (_fallback != p) return; _fallback = null; }
-                    new Timer(delegate { if (!_stopping && _mode == "fallback") StartFallback(); }, null, 5000, Timeout.Infinite);
+                    _fallbackRestartTimer = new Timer(delegate { if (!_stopping && _mode == "fallback") StartFallback(); }, null, 5000, Timeout.Infinite);
                 };
                 p.Start();
                 p.BeginOutputReadLine();
