@@ -520,7 +520,7 @@ namespace IdmApp
             var s = data.Settings;
             var cycle = GetCycle();
             var today = GetToday();
-            if (s.QuotaBytes == 0) return;
+            if (s.QuotaBytes == 0 && s.DailyCapBytes == 0) return;
 
             foreach (var t in s.ThresholdsPct ?? new List<int>())
             {

@@ -97,6 +97,13 @@ namespace IdmApp.Tests
             app.WaitUpdate(x => true);
             app.Call("dismissDisclaimer");
             Assert.Equal(new[] { "30", "50" }, ((JObject)app.StoreFile()["State"]["WarnedPctCycle"]).Properties().Select(p => p.Name));
+
+            app.Call("setQuota", 0);                                 // no cycle quota: the daily cap still warns
+            app.Call("setDailyCap", 500000);
+            app.WaitUpdate(x => true);
+            app.WaitUpdate(x => true);
+            app.Call("dismissDisclaimer");
+            Assert.Equal(new[] { "30", "50" }, ((JObject)app.StoreFile()["State"]["WarnedPctDaily"]).Properties().Select(p => p.Name));
         }
     }
 }
