@@ -39,6 +39,7 @@ namespace IdmApp
         private long _lastSpendAlert;
         private readonly object _queueLock = new object();
         private Task _blockingQueue = Task.CompletedTask;
+        private TaskScheduler _ui;   // blocking runs on the UI thread, which owns the store
 
         // For spend-watch: rolling per-app samples over the last minute.
         private readonly List<MinutePoint> _minuteBuf = new List<MinutePoint>();
@@ -96,6 +97,7 @@ namespace IdmApp
 
         private async Task InitAsync()
         {
+            _ui = TaskScheduler.FromCurrentSynchronizationContext();
             CreateTray();
 
             // A second launch signals this event instead of starting another instance; bring the
@@ -714,7 +716,7 @@ namespace IdmApp
                 {
                     try { await WithTimeout(ApplyBlockingCore(force), 90000).ConfigureAwait(false); }
                     catch (Exception ex) { Log.Info("applyBlocking", ex.Message); }
-                }).Unwrap();
+                }, _ui).Unwrap();
                 return _blockingQueue;
             }
         }
@@ -735,7 +737,7 @@ namespace IdmApp
 
             var expanded = ExpandExemptFamily();
             bool elevated = data.State.Elevated ?? false;
-            await _firewall.Apply(mode, expanded, AppPaths.ExePath, elevated, s.BlockedApps ?? new List<BlockedApp>()).ConfigureAwait(false);
+            await _firewall.Apply(mode, expanded, AppPaths.ExePath, elevated, (s.BlockedApps ?? new List<BlockedApp>()).ToList()).ConfigureAwait(true);
 
             try
             {
