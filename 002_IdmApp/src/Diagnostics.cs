@@ -111,7 +111,7 @@ namespace IdmApp
 
                 // 1) Policy firewall-off: EnableFirewall = 0 under any profile key of the policy.
                 var polOut = Proc.Shell("reg query \"" + PolicyKey + "\" /s", 20000);
-                int policyRaw = Regex.Matches(polOut.StdOut ?? "", @"\w+Profile\s*[\r\n\s]+[\r\n\s]*EnableFirewall\s+REG_DWORD\s+0x0").Count;
+                int policyRaw = Regex.Matches(polOut.StdOut ?? "", @"\w+Profile\s*[\r\n\s]+[\r\n\s]*(?:[^\r\n]*REG_\w+[^\r\n]*[\r\n\s]+)*?EnableFirewall\s+REG_DWORD\s+0x0").Count;
                 detail["policyRaw"] = policyRaw;
                 if (policyRaw > 0)
                     issues.Add(new DiagIssue { Id = "poloff", Severity = "critical",
@@ -199,7 +199,7 @@ namespace IdmApp
                 {
                     var probe = RunPs(
                         "$r='FAIL'; foreach($ip in @(" + string.Join(",", System.Linq.Enumerable.Select(settings.ProbeHosts ?? new List<string>(), h => "'" + h.Replace("'", "''") + "'")) + ")){ try { $t=New-Object Net.Sockets.TcpClient; if($t.ConnectAsync($ip,443).Wait(5000)){$r=$ip; $t.Close(); break} } catch {} }; Write-Output $r", 40000);
-                    bool connected = !probe.Contains("FAIL");
+                    bool connected = probe.Length > 0 && !probe.Contains("FAIL");
                     detail["probe"] = probe.Length > 0 ? probe : "FAIL";
                     if (connected)
                         issues.Add(new DiagIssue { Id = "leak", Severity = "high",
@@ -334,6 +334,7 @@ namespace IdmApp
                     p.BeginOutputReadLine();
                     p.BeginErrorReadLine();
                     bool done = await Task.Run(() => p.WaitForExit(120000)).ConfigureAwait(false);
+                    if (!done) try { p.Kill(); } catch { }
                     try { File.Delete(ps1); } catch { }
                     return done;
                 }

@@ -50,7 +50,7 @@ namespace IdmApp.Tests
             app.Seed(BridgeTests.SeededStore());
             app.StandInState("firewall", new { profiles = new { Domain = new { state = "OFF", inbound = "BlockInbound", outbound = "AllowOutbound" },
                 Private = new { state = "ON", inbound = "BlockInbound", outbound = "AllowOutbound" }, Public = new { state = "OFF", inbound = "BlockInbound", outbound = "AllowOutbound" } }, rules = new object[0] });
-            app.StandInState("policy", new JObject { ["HKLM\\SOFTWARE\\Policies\\Microsoft\\WindowsFirewall\\PublicProfile"] = JObject.FromObject(new { EnableFirewall = new { type = "REG_DWORD", value = 0 } }) });
+            app.StandInState("policy", new JObject { ["HKLM\\SOFTWARE\\Policies\\Microsoft\\WindowsFirewall\\PublicProfile"] = JObject.FromObject(new { DefaultOutboundAction = new { type = "REG_DWORD", value = 1 }, EnableFirewall = new { type = "REG_DWORD", value = 0 } }) });
             app.StandInState("services", new { bfe = new { status = "Stopped", startType = "Manual" }, mpssvc = new { status = "Running", startType = "Automatic" } });
             app.StandInState("drivers", new { pneteth = new { state = "Running", start = "system" } });
             using var _ = app.Start();
