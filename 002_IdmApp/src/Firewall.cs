@@ -87,7 +87,9 @@ namespace IdmApp
         {
             try { if (Wfp.Available()) await Wfp.Clear(elevated).ConfigureAwait(false); } catch { }
             var script = BuildScript(null, new List<ExemptApp>(), ownExePath, new List<BlockedApp>());
-            return await RunElevated(script, elevated, silent: true).ConfigureAwait(false);
+            bool ok = await RunElevated(script, elevated, silent: true).ConfigureAwait(false);
+            AppliedMode = null;   // released: the next Apply commits the wanted mode again
+            return ok;
         }
 
         // Emit a single-quoted PowerShell string literal with proper escaping
@@ -205,7 +207,10 @@ namespace IdmApp
                     // This is a rare transaction, so a 90-second ceiling is conservative while
                     // protecting us against a real hang.
                     if (!await Task.Run(() => p.WaitForExit(90000)).ConfigureAwait(false))
+                    {
                         timedOut = true;
+                        try { p.Kill(); } catch { }
+                    }
                 }
                 try { File.Delete(ps1); } catch { }
                 if (timedOut) return false;

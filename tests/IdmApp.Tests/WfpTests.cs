@@ -115,6 +115,7 @@ namespace IdmApp.Tests
             app.AfterStartupReapply();
             app.Call("releaseNow");
             Assert.Empty(Filters(app));
+            Assert.NotNull(app.WaitUpdate(x => Filters(app).Length > 0));    // Data Saver is still on: the next tick enforces it again
         }
     }
 }
