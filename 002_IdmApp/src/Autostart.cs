@@ -41,8 +41,8 @@ namespace IdmApp
                 }
                 else
                 {
-                    var inner = "$p = Start-Process powershell -ArgumentList '-NoProfile','-ExecutionPolicy','Bypass','-File','" + ps1.Replace("'", "''") +
-                                "' -Verb RunAs -WindowStyle Hidden -Wait -PassThru; exit $p.ExitCode";
+                    var inner = "$p = Start-Process powershell -ArgumentList '-NoProfile','-ExecutionPolicy','Bypass','-File','\\\"" + ps1.Replace("'", "''") +
+                                "\\\"' -Verb RunAs -WindowStyle Hidden -Wait -PassThru; exit $p.ExitCode";
                     args = "-NoProfile -Command \"" + inner + "\"";
                 }
 
