@@ -64,11 +64,11 @@ namespace IxroVia
         // Constants for the native structures (sizes are in bytes, x64 layout):
         const int CONDSIZE = 40;              // FWPM_FILTER_CONDITION0
         /// <summary>
-        /// OFF_NAME (16) serves in BuildConditions as the match-type offset inside a 40-byte
+        /// OFF_MATCHTYPE (16) is the match-type offset inside a 40-byte
         /// condition; OFF_SUBLAYERKEY (80) is where the subLayerKey GUID sits in an enumerated
         /// FWPM_FILTER0 on x64.
         /// </summary>
-        const int OFF_NAME = 16, OFF_SUBLAYERKEY = 80, OFF_FILTERID = 184;
+        const int OFF_MATCHTYPE = 16, OFF_SUBLAYERKEY = 80, OFF_FILTERID = 184;
 
         /// <summary>
         /// The IntPtr overload passes no session, which gives a non-dynamic session; the ref
@@ -179,7 +179,7 @@ namespace IxroVia
             for (int i = 0; i < conds.Length; i++) {
                 IntPtr c = new IntPtr(buf.ToInt64() + (long)CONDSIZE * i);
                 byte[] gb = conds[i].Field.ToByteArray(); for (int k = 0; k < 16; k++) Marshal.WriteByte(c, k, gb[k]);
-                Marshal.WriteInt32(c, OFF_NAME, (int)conds[i].Match); Marshal.WriteInt32(c, 24, (int)conds[i].Type);
+                Marshal.WriteInt32(c, OFF_MATCHTYPE, (int)conds[i].Match); Marshal.WriteInt32(c, 24, (int)conds[i].Type);
                 // Blobs store a pointer at offset 32; UINT8, UINT16 and UINT32 values go in the
                 // low bytes of the same slot, so proto 17 is written as the int 17.
                 if (conds[i].Type == TYPE_BYTE_BLOB) Marshal.WriteIntPtr(c, 32, conds[i].Val); else Marshal.WriteInt32(c, 32, (int)conds[i].Raw);
