@@ -268,8 +268,7 @@ namespace IxroVia
         /// error.
         /// </summary>
         static int DeleteSubLayer(Guid key) {
-            Guid k = key;
-            int hr = FwpmSubLayerDeleteByKey0(engine, ref k);
+            int hr = FwpmSubLayerDeleteByKey0(engine, ref key);
             if (hr == FWP_E_SUBLAYER_NOT_FOUND_NEG) hr = 0;
             return hr;
         }
@@ -290,7 +289,6 @@ namespace IxroVia
         /// themselves are deleted, and "in use" results are not reported.
         /// </summary>
         static int RemoveOrCountOurs(bool countOnly) {
-            Guid main = SUBLAYER_MAIN, block = SUBLAYER_BLOCK, allow = SUBLAYER_ALLOW, enforce = SUBLAYER_ENFORCE;
             int count = 0;
             ulong enumHandle;
             int hr = FwpmFilterCreateEnumHandle0(engine, IntPtr.Zero, out enumHandle);
@@ -306,7 +304,7 @@ namespace IxroVia
                     IntPtr f = Marshal.ReadIntPtr(arr, i * 8);
                     byte[] kb = new byte[16]; Marshal.Copy(f, kb, 0, 16); Guid filterKey = new Guid(kb);
                     byte[] sb = new byte[16]; Marshal.Copy(new IntPtr(f.ToInt64() + OFF_SUBLAYERKEY), sb, 0, 16); Guid sub = new Guid(sb);
-                    if (sub.Equals(main) || sub.Equals(block) || sub.Equals(allow) || sub.Equals(enforce)) {
+                    if (sub.Equals(SUBLAYER_MAIN) || sub.Equals(SUBLAYER_BLOCK) || sub.Equals(SUBLAYER_ALLOW) || sub.Equals(SUBLAYER_ENFORCE)) {
                         if (countOnly) count++;
                         else {
                             int dhr = FwpmFilterDeleteByKey0(engine, ref filterKey);
@@ -349,7 +347,7 @@ namespace IxroVia
             f.layerKey = layer;
             f.subLayerKey = subLayer;
             f.weight.type = TYPE_UINT8;
-            f.weight.value = new IntPtr((long)tierWeight);
+            f.weight.value = new IntPtr(tierWeight);
             f.numFilterConditions = (uint)(conds == null ? 0 : conds.Length);
             f.filterCondition = BuildConditions(conds);
             f.action.type = action;
