@@ -14,7 +14,7 @@ namespace IdmApp
         private static readonly string[] LegacyTasks = new[] { "IxroViaIDM" };
 
         // Za ispravna Windows putanja (backslash) umjesto javascript forward slash
-        internal static string br(string p) { return (p ?? "").Replace('/', '\\'); }
+        internal static string ToWindowsPath(string p) { return (p ?? "").Replace('/', '\\'); }
 
         // PowerShell literal string (single-quot) sa escape za single quot
         private static string Psq(string s) { return "'" + (s ?? "").Replace("'", "''") + "'"; }
@@ -84,8 +84,8 @@ namespace IdmApp
         {
             return Task.Run(() =>
             {
-                var cmd = br(string.IsNullOrEmpty(commandPath) ? Path.Combine(projectRoot, "start-idm.cmd") : commandPath);
-                var wd = br(projectRoot);
+                var cmd = ToWindowsPath(string.IsNullOrEmpty(commandPath) ? Path.Combine(projectRoot, "start-idm.cmd") : commandPath);
+                var wd = ToWindowsPath(projectRoot);
 
                 if (enable)
                 {

@@ -55,8 +55,8 @@ namespace IdmApp
                     var cfg = new JObject
                     {
                         ["catchAll"] = mode != null,
-                        ["allow"] = new JArray(allow.Select(Autostart.br).Distinct(StringComparer.OrdinalIgnoreCase)),
-                        ["block"] = new JArray(block.Select(Autostart.br).Distinct(StringComparer.OrdinalIgnoreCase))
+                        ["allow"] = new JArray(allow.Select(Autostart.ToWindowsPath).Distinct(StringComparer.OrdinalIgnoreCase)),
+                        ["block"] = new JArray(block.Select(Autostart.ToWindowsPath).Distinct(StringComparer.OrdinalIgnoreCase))
                     };
                     string cfgPath = Path.Combine(AppPaths.TempDir, "idm-wfp-config.json");
                     File.WriteAllText(cfgPath, cfg.ToString(), new UTF8Encoding(false));
