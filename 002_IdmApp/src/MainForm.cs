@@ -786,12 +786,12 @@ namespace IdmApp
                     if (string.CompareOrdinal(kv.Key, cy.StartIso) >= 0 && string.CompareOrdinal(kv.Key, todayIso) <= 0)
                         enforceSec += kv.Value.EnforceSec;
 
-                var warpExempt = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { AppPaths.ExePath.ToLowerInvariant(), AppPaths.EtwMeterPath.ToLowerInvariant() };
-                foreach (var a in _store.Data.Apps ?? new List<ExemptApp>()) if (a.Exempt && !string.IsNullOrEmpty(a.Path)) warpExempt.Add(a.Path.ToLowerInvariant());
+                var exemptPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { AppPaths.ExePath.ToLowerInvariant(), AppPaths.EtwMeterPath.ToLowerInvariant() };
+                foreach (var a in _store.Data.Apps ?? new List<ExemptApp>()) if (a.Exempt && !string.IsNullOrEmpty(a.Path)) exemptPaths.Add(a.Path.ToLowerInvariant());
                 long exemptBytes = 0;
                 foreach (var a in GetAppsSnapshot())
                 {
-                    bool isExempt = a.Exempt || (!string.IsNullOrEmpty(a.Path) && warpExempt.Contains(a.Path.ToLowerInvariant()));
+                    bool isExempt = a.Exempt || (!string.IsNullOrEmpty(a.Path) && exemptPaths.Contains(a.Path.ToLowerInvariant()));
                     if (isExempt) exemptBytes += a.CycleTotal;
                 }
 
@@ -815,14 +815,14 @@ namespace IdmApp
             if (cap.Running)
             {
                 var cu = _store.Data.Usage.Cycle;
-                long recvNow = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                long nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 return new CaptureInfo
                 {
                     Active = true,
                     Done = false,
                     In = Math.Max(0L, cu.TotalIn - cap.BaseIn),
                     Out = Math.Max(0L, cu.TotalOut - cap.BaseOut),
-                    Sec = Math.Max(0L, (recvNow - cap.BaseT) / 1000L)
+                    Sec = Math.Max(0L, (nowMs - cap.BaseT) / 1000L)
                 };
             }
             return new CaptureInfo { Active = false, Done = true, In = cap.DoneIn, Out = cap.DoneOut, Sec = cap.DoneSec };
