@@ -123,7 +123,7 @@ namespace IdmApp
             try
             {
                 _quitEvent = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset,
-                    "Global\\IXROVIA-IDM-Quit");
+                    Program.QuitEventName);
                 new System.Threading.Thread(() =>
                 {
                     while (true)
