@@ -310,8 +310,7 @@ namespace IdmApp
         {
             try
             {
-                var tempDir = AppPaths.TempDir;
-                var ps1 = Path.Combine(tempDir, "idm-fix-" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + ".ps1");
+                var ps1 = Path.Combine(AppPaths.TempDir, "idm-fix-" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + ".ps1");
                 File.WriteAllText(ps1, body, new UTF8Encoding(false));
 
                 string args = elevated

@@ -197,8 +197,7 @@ namespace IdmApp
         {
             try
             {
-                var dir = AppPaths.TempDir;
-                string ps1 = Path.Combine(dir, $"idm-fw-{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}.ps1");
+                string ps1 = Path.Combine(AppPaths.TempDir, $"idm-fw-{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}.ps1");
                 File.WriteAllText(ps1, scriptBody, new UTF8Encoding(false));
                 bool timedOut = false;
                 using (var p = StartPowerShellFile(ps1, elevated))

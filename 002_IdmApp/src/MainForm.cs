@@ -560,7 +560,7 @@ namespace IdmApp
 
         private void PauseBlocking(int minutes)
         {
-            _store.Data.Settings.PausedUntil = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + (long)minutes * 60000L;
+            _store.Data.Settings.PausedUntil = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + minutes * 60000L;
             _firewall.Force();
             _notifier.Send("Blocking paused", "Data Saver & caps are suspended for " + minutes + " minutes.", false);
         }
@@ -862,7 +862,7 @@ namespace IdmApp
             var bursts = new JArray();
             for (int i = 0; i < burstCount; i++) bursts.Add(_recentBursts[i].DeepClone());
 
-            var snap = new JObject
+            return new JObject
             {
                 ["now"] = nowL,
                 ["version"] = Version,
@@ -920,7 +920,6 @@ namespace IdmApp
                 },
                 ["disclaimerShown"] = st.DisclaimerShown
             };
-            return snap;
         }
 
         private void SendSnapshot()
@@ -1240,8 +1239,7 @@ namespace IdmApp
                     bool en = args.Count > 0 && args[0].Type == JTokenType.Boolean && args[0].Value<bool>();
                     _store.Data.Settings.Autostart = en;
                     _store.SaveSoon();
-                    var r = await Autostart.ManageAutostart(en, _store.Data.State.Elevated ?? false, AppPaths.Root, AppPaths.ExePath).ConfigureAwait(true);
-                    return r;
+                    return await Autostart.ManageAutostart(en, _store.Data.State.Elevated ?? false, AppPaths.Root, AppPaths.ExePath).ConfigureAwait(true);
                 }
 
                 case "getRangeUsage":
