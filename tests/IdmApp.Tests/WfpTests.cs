@@ -91,6 +91,7 @@ namespace IdmApp.Tests
         public void DataSaverEnforcesThroughTheLiveSession()
         {
             using var app = BridgeTests.Seeded();
+            app.AfterStartupReapply();      // its forced re-apply restarts the live session, and the filters are gone meanwhile
             string keep = (string)app.Call("addExemptApp", new { name = "keep", path = "C:\\Apps\\keep.exe" });
             Assert.NotNull(keep);
             app.Call("blockApp", new { name = "game", path = "C:\\Games\\game.exe" });
@@ -112,7 +113,6 @@ namespace IdmApp.Tests
             Assert.DoesNotContain(filters, l => l.EndsWith("keep.exe"));
             Assert.Contains(filters, l => l.EndsWith("appid=" + own));
 
-            app.AfterStartupReapply();
             app.Call("releaseNow");
             Assert.Empty(Filters(app));
             Assert.NotNull(app.WaitUpdate(x => Filters(app).Length > 0));    // Data Saver is still on: the next tick enforces it again
