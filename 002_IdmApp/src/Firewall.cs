@@ -87,9 +87,7 @@ namespace IdmApp
         {
             try { if (Wfp.Available()) await Wfp.Clear(elevated).ConfigureAwait(false); } catch { }
             var script = BuildScript(null, new List<ExemptApp>(), ownExePath, new List<BlockedApp>());
-            bool ok = await RunElevated(script, elevated, silent: true).ConfigureAwait(false);
-            AppliedMode = null;   // released: the next Apply commits the wanted mode again
-            return ok;
+            return await RunElevated(script, elevated, silent: true).ConfigureAwait(false);
         }
 
         // Emit a single-quoted PowerShell string literal with proper escaping

@@ -115,7 +115,9 @@ namespace IdmApp.Tests
 
             app.Call("releaseNow");
             Assert.Empty(Filters(app));
-            Assert.NotNull(app.WaitUpdate(x => Filters(app).Length > 0));    // Data Saver is still on: the next tick enforces it again
+            Assert.NotNull(app.WaitUpdate(x => true));
+            Assert.NotNull(app.WaitUpdate(x => true));
+            Assert.Empty(Filters(app));        // the release holds through the next ticks, though Data Saver is still on
         }
     }
 }
