@@ -22,6 +22,7 @@ namespace IdmApp.Tests
             using var app = new AppHost().WithoutWfpHelper();
             app.Seed(BridgeTests.SeededStore());
             app.Start();
+            app.AfterStartupReapply();      // its forced re-apply runs a netsh script, and one still running during the release re-adds rules
             app.Call("addExemptApp", new { name = "keep", path = "C:\\Apps\\keep.exe" });
             app.Call("setSettings", new { saverEnabled = true });
             var s = app.Snapshot();
@@ -36,7 +37,6 @@ namespace IdmApp.Tests
             Assert.Equal("C:\\Apps\\keep.exe", (string)fw["rules"].Single(r => (string)r["name"] == "IDM_Ex0")["program"]);
             Assert.Equal("Windows Firewall (netsh)", (string)app.Call("diagnose")["detail"]["enforcement"]);
 
-            app.AfterStartupReapply();
             app.Call("releaseNow");
             fw = app.StandInState("firewall");
             Assert.Equal("AllowOutbound", (string)Profile(fw, "Public")["outbound"]);
